@@ -81,7 +81,7 @@ static class Program {
     /// Download and install Python 3.12 for the current user. No admin rights required.
     /// </summary>
     public static string InstallPython(Action<string> say, Action<int> pct) {
-        string exe = "https://www.python.org/ftp/python/" + PY_VERSION + "/python-" + PY_VERSION + "-amd64.exe";
+        string exe = (Environment.GetEnvironmentVariable("AARL_SETUP_PYTHON_MIRROR") ?? "https://www.python.org/ftp/python") + "/" + PY_VERSION + "/python-" + PY_VERSION + "-amd64.exe";
         string inst = Path.Combine(Path.GetTempPath(), "aarl-python-" + PY_VERSION + ".exe");
         say("Downloading Python " + PY_VERSION + " (about 25 MB)...");
         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -119,7 +119,7 @@ static class Program {
     [STAThread]
     static void Main() {
         ExePath = Application.ExecutablePath;
-        string home = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+        string home = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
         string[] cands = {
             Path.Combine(home, "AARL"),
             home,
