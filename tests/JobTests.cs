@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -22,6 +20,7 @@ public class JobTests : IDisposable {
     string Exe => Path.Combine(dir, "AARL.exe");
     string Requirements => Path.Combine(Aarl, "requirements.txt");
     string State => Path.Combine(Aarl, "data", "setup-state.json");
+    string Launched => Path.Combine(Aarl, "data", "launched.log");
 
     public JobTests() {
         Directory.CreateDirectory(Home);
@@ -55,7 +54,7 @@ public class JobTests : IDisposable {
         for (var t = Stopwatch.StartNew(); t.ElapsedMilliseconds < ms; Thread.Sleep(200)) if (done()) return true;
         return done();
     }
-    int Launches() => File.Exists(Path.Combine(Aarl, "data", "launched.log")) ? File.ReadAllLines(Path.Combine(Aarl, "data", "launched.log")).Length : 0;
+    int Launches() => File.Exists(Launched) ? File.ReadAllLines(Launched).Length : 0;
     string ReadState() { try { return File.ReadAllText(State); } catch (IOException) { return ""; } }
     string RequirementsHash() => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Requirements))).Substring(0, 16).ToLowerInvariant();
 
