@@ -24,8 +24,9 @@ static class Program {
                 UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(psi)) {
-                string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                var so = p.StandardOutput.ReadToEndAsync(); var se = p.StandardError.ReadToEndAsync();
                 if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch {} return null; }
+                string o = so.Result + se.Result;
                 return p.ExitCode == 0 ? o.Trim() : null;
             }
         } catch { return null; }

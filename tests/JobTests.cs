@@ -82,6 +82,11 @@ public class JobTests : IDisposable {
         Assert.True(File.Exists(Path.Combine(Aarl, ".venv", "Scripts", "python.exe")));
         Assert.Contains("\"ok\": true, \"requirements\": \"" + RequirementsHash() + "\"", ReadState());
         Assert.True(Until(() => Launches() == 1));
+
+        // A Python that writes much to stderr while it makes the environment (verbose mode here).
+        Directory.Delete(Path.Combine(Aarl, ".venv"), true);
+        Mono(Exe, ("PYTHONVERBOSE", "2"));
+        Assert.True(Until(() => Launches() == 2));
     }
 
     [Fact]
