@@ -82,7 +82,7 @@ static class Program {
     /// Download and install Python 3.12 for the current user. No admin rights required.
     /// </summary>
     public static string InstallPython(Action<string> say, Action<int> pct) {
-        string exe = (Environment.GetEnvironmentVariable("AARL_SETUP_PYTHON_MIRROR") ?? "https://www.python.org/ftp/python") + "/" + PY_VERSION + "/python-" + PY_VERSION + "-amd64.exe";
+        string url = (Environment.GetEnvironmentVariable("AARL_SETUP_PYTHON_MIRROR") ?? "https://www.python.org/ftp/python") + "/" + PY_VERSION + "/python-" + PY_VERSION + "-amd64.exe";
         string inst = Path.Combine(Path.GetTempPath(), "aarl-python-" + PY_VERSION + ".exe");
         say("Downloading Python " + PY_VERSION + " (about 25 MB)...");
         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -92,7 +92,7 @@ static class Program {
             Exception err = null;
             wc.DownloadProgressChanged += (s, e) => pct(e.ProgressPercentage);
             wc.DownloadFileCompleted += (s, e) => { err = e.Error; done.Set(); };
-            wc.DownloadFileAsync(new Uri(exe), inst);
+            wc.DownloadFileAsync(new Uri(url), inst);
             done.WaitOne();
             if (err != null) throw new Exception("could not download Python: " + err.Message);
         }
